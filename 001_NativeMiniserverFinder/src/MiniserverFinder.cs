@@ -40,7 +40,7 @@ namespace NativeMiniserverFinder
         const int TIMEOUT_MILLISECONDS = 5000;
         const int MAX_BUFFER_SIZE = 2048;
         const int RESPONSE_BUFFER_LEN = 1024;
-        const string SSDP_MULTICAST_IP = "239.255.255.250";
+        static readonly string SSDP_MULTICAST_IP = Environment.GetEnvironmentVariable("SSDP_MULTICAST_IP") ?? "239.255.255.250";
         const int SSDP_MULTICAST_PORT = 1900;
         const int UDP_BROADCAST_SEND_PORT = 7070;
         const int UDP_BROADCAST_LISTEN_PORT = 7071;
@@ -163,8 +163,8 @@ namespace NativeMiniserverFinder
                             rcvAsync.Completed -= Complete;
                             searchTask.Token.ThrowIfCancellationRequested();
                         }
-                        else
-                            socket.ReceiveFromAsync(rcvAsync);
+                        else if (!socket.ReceiveFromAsync(rcvAsync))
+                            Complete(socket, rcvAsync);
                     });
                 };
             
@@ -173,16 +173,18 @@ namespace NativeMiniserverFinder
             socketEventArgs.Completed += (rcvS, rcvE) =>
                 {
                    // The first receive is posted only after the request has been sent.
-                   socket.ReceiveFromAsync(rcvAsync);
+                   if (!socket.ReceiveFromAsync(rcvAsync))
+                       Complete(socket, rcvAsync);
                 };
-            socket.SendToAsync(socketEventArgs);
+            if (!socket.SendToAsync(socketEventArgs) && !socket.ReceiveFromAsync(rcvAsync))
+                Complete(socket, rcvAsync);
         }
         
         private async Task BrodcastSearch()
         {
             // The line goes to the limited broadcast address on the send port, and replies are
             // expected on the local listen port.
-            await SendMessageViaUDP("Anyone out there?", new Windows.Networking.HostName(IPAddress.Broadcast.ToString()), UDP_BROADCAST_SEND_PORT.ToString(), UDP_BROADCAST_LISTEN_PORT.ToString(),
+            await SendMessageViaUDP("Anyone out there?", new Windows.Networking.HostName(Environment.GetEnvironmentVariable("UDP_BROADCAST_IP") ?? IPAddress.Broadcast.ToString()), UDP_BROADCAST_SEND_PORT.ToString(), UDP_BROADCAST_LISTEN_PORT.ToString(),
                 async (message, remoteHost) =>
                     {
                         if (message.Contains("LoxLIVE"))

@@ -1,8 +1,7 @@
 /*
  * Declares the Windows Runtime surface of the controller finder: an activatable class whose
  * methods are reached through an interface only it implements, plus delegate types used for log
- * and stop callbacks. The member bodies are declared extern, so the actual behaviour is supplied
- * outside this C# code.
+ * and stop callbacks. MSFinder hands each call on to a MiniserverFinder, which holds the behaviour.
  */
 namespace NativeMiniserverFinder
 {
@@ -16,19 +15,18 @@ namespace NativeMiniserverFinder
     [Windows.Foundation.Metadata.MarshalingBehavior(Windows.Foundation.Metadata.MarshalingType.Agile)]
     public sealed class MSFinder : IMSFinderClass, Windows.Foundation.IStringable
     {
-        // Constructors
-        public extern MSFinder();
+        readonly MiniserverFinder finder = new MiniserverFinder();
 
         // Methods
-        public extern void LogToJS(string msg);
-        public extern void setLogCallback(NativeMiniserverFinder.JSLogCallback lcallback);
-        public extern void startFinder(NativeMiniserverFinder.FoundMSCallback callback);
-        public extern void stopFinder(NativeMiniserverFinder.StopSearchCallback callback);
+        public void LogToJS(string msg) => finder.LogToJS(msg);
+        public void setLogCallback(NativeMiniserverFinder.JSLogCallback lcallback) => finder.setLogCallback(lcallback);
+        public void startFinder(NativeMiniserverFinder.FoundMSCallback callback) => finder.startFinder(callback);
+        public void stopFinder(NativeMiniserverFinder.StopSearchCallback callback) => finder.stopFinder(callback);
         /// <summary>
         /// Implemented explicitly, so it is reachable only through the IStringable interface, not
         /// as a public class member.
         /// </summary>
-        extern string Windows.Foundation.IStringable.ToString();
+        string Windows.Foundation.IStringable.ToString() => ToString();
     }
 
     /// <summary>

@@ -66,10 +66,10 @@ namespace NativeVideoProxy
 
             if (isMJPEG)
             {
-                _ = processMJPEG(ip, path, port, creds.Username, creds.Password, creds.AuthType);
+                _ = Task.Run(() => processMJPEG(ip, path, port, creds.Username, creds.Password, creds.AuthType));
             } else
             {
-                _ = processBoundary(ip, path, port, creds.Username, creds.Password, creds.AuthType);
+                _ = Task.Run(() => processBoundary(ip, path, port, creds.Username, creds.Password, creds.AuthType));
             }
             return;
         }
