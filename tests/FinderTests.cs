@@ -35,9 +35,11 @@ namespace Tests
             Assert.True(stopped);
 
             Thread.Sleep(500);
+            int count = Wait.Snapshot(found).Count;
             var again = new List<string>();
             finder.startFinder((name, ip) => { lock (again) again.Add(name + " at " + ip); });
             Assert.True(Wait.Until(FoundAll(again)), string.Join(", ", Wait.Snapshot(again)));
+            Assert.Equal(count, Wait.Snapshot(found).Count);
             finder.stopFinder(finished => { });
             Thread.Sleep(500);
         }

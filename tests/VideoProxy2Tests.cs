@@ -47,6 +47,33 @@ namespace Tests
         }
 
         [Fact]
+        public void RestartRightAfterStopLeavesOneLoop()
+        {
+            var camera = new Camera(Wait.Jpegs);
+            string url = "http://127.0.0.1:" + camera.Port + "/?action=snapshot";
+            int calls = 0, inside = 0, overlaps = 0;
+            ImageCallback slow = b64 =>
+            {
+                if (Interlocked.Increment(ref inside) > 1)
+                    Interlocked.Increment(ref overlaps);
+                Interlocked.Increment(ref calls);
+                Thread.Sleep(100);
+                Interlocked.Decrement(ref inside);
+            };
+            var proxy = new VideoProxy2();
+            proxy.startStream(url, null, null, false, slow);
+            Assert.True(Wait.Until(() => calls > 0));
+            proxy.stopStream();
+            proxy.startStream(url, null, null, false, slow);
+            // The frame the old loop had under way may still overlap the new loop's first ones.
+            Assert.True(Wait.Until(() => calls > 3));
+            overlaps = 0;
+            Assert.True(Wait.Until(() => calls > 13));
+            proxy.stopStream();
+            Assert.Equal(0, overlaps);
+        }
+
+        [Fact]
         public void UnreachableUrlLogsException()
         {
             var proxy = new VideoProxy2();

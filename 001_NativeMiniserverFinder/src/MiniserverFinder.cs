@@ -26,8 +26,7 @@ namespace NativeMiniserverFinder
     internal sealed class MiniserverFinder : IMSFinderClass
     {
         /// <summary>
-        /// Callbacks are combined with +=, so each startFinder or setLogCallback call adds another
-        /// handler rather than replacing the earlier one.
+        /// Each startFinder or setLogCallback call replaces the earlier handler.
         /// </summary>
         FoundMSCallback foundCallback;
         JSLogCallback logJSCallback;
@@ -47,7 +46,7 @@ namespace NativeMiniserverFinder
 
         public void setLogCallback(JSLogCallback lcallback)
         {
-            logJSCallback += lcallback;
+            logJSCallback = lcallback;
         }
 
         public void LogToJS(string msg)
@@ -69,9 +68,9 @@ namespace NativeMiniserverFinder
 
             try
             {
-                // The handler is added before the search task starts, so it is in place when the
+                // The handler is set before the search task starts, so it is in place when the
                 // first reply arrives.
-                foundCallback += callback;
+                foundCallback = callback;
 
                 // Once the task is running, the token does nothing by itself; only the explicit
                 // cancellation checks in the search methods stop the work.
@@ -169,6 +168,8 @@ namespace NativeMiniserverFinder
                 };
             
             rcvAsync.Completed += Complete;
+            // Cancellation also closes the socket, so a receive still waiting for a reply ends.
+            searchTask.Token.Register(() => { rcvAsync.Completed -= Complete; socket.Close(); });
 
             socketEventArgs.Completed += (rcvS, rcvE) =>
                 {

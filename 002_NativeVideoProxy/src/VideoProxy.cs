@@ -3,8 +3,8 @@
  * headers once; if the content type contains multipart/x-mixed-replace, it hands the URL to
  * MJPEGDecoder, and otherwise it repeatedly downloads single pictures. Each frame reaches the
  * interface as base64 text through the main view's dispatcher, and log messages take the same
- * route. The URL, credentials, callback and cancellation source set by startStream are shared with
- * the background tasks, and stopStream cancels that source.
+ * route. The URL, credentials and callback set by startStream are shared with the background
+ * tasks, which keep the token of their own start; stopStream cancels the latest source.
  */
 using Windows.UI.Core;
 using System;
@@ -32,13 +32,12 @@ namespace NativeVideoProxy
         private const string mjpegMimeType = "multipart/x-mixed-replace";
 
         /// <summary>
-        /// Adds the callback both here and as MJPEGDecoder's log callback, so calling this twice
-        /// delivers each message twice.
+        /// Sets the callback both here and as MJPEGDecoder's log callback, replacing an earlier one.
         /// </summary>
         public void setLogCallback(JSLogCallback lcallback)
         {
-            _logToJSCallback += lcallback;
-            MJPEGDecoder.LogToJSCallback += lcallback;
+            _logToJSCallback = lcallback;
+            MJPEGDecoder.LogToJSCallback = lcallback;
         }
 
         public void LogToJS(string msg)
@@ -63,8 +62,9 @@ namespace NativeVideoProxy
             _imgCallback = imgCallback;
 
             // A new source replaces the old one without cancelling it, so call stopStream before
-            // starting again.
+            // starting again; the tasks below keep this start's token.
             videoTask = new CancellationTokenSource();
+            var token = videoTask.Token;
             Task.Run(() =>
             {
                 // Reading only the headers keeps an endless MJPEG body from blocking this probe,
@@ -72,6 +72,7 @@ namespace NativeVideoProxy
                 var result = downloadRemoteFile(HttpCompletionOption.ResponseHeadersRead).Result;
                 string contType = result.Content.Headers.ContentType.ToString();
                 _isMJPEG = contType.Contains(mjpegMimeType);
+                result.Dispose();
 
                 if (_isMJPEG)
                 {
@@ -83,8 +84,8 @@ namespace NativeVideoProxy
 
                     Task.Run(async () =>
                     {     
-                        await MJPEGDecoder.StartAsync(MjpegframeReceived, _url, user: _user, pass: _pwd, cancel: videoTask.Token);
-                    }, videoTask.Token);
+                        await MJPEGDecoder.StartAsync(MjpegframeReceived, _url, user: _user, pass: _pwd, cancel: token);
+                    }, token);
                 }
                 else
                 {
@@ -92,11 +93,11 @@ namespace NativeVideoProxy
                     {
                         // Cancellation is checked only between frames, so a download already under
                         // way finishes first.
-                        while (!videoTask.IsCancellationRequested)
+                        while (!token.IsCancellationRequested)
                         {
 
-                            var result = downloadRemoteFile().Result; // IT WAIT FOR THE RESULT!
-                            Stream stream = result.Content.ReadAsStreamAsync().Result;
+                            using var result = downloadRemoteFile().Result; // IT WAIT FOR THE RESULT!
+                            using Stream stream = result.Content.ReadAsStreamAsync().Result;
 
                             string b64Img = streamToBase64String(stream);
 
@@ -108,7 +109,7 @@ namespace NativeVideoProxy
                                 });
                             }).Wait();   // IT WAIT FOR THE END OF DELEGATES!
                         }
-                    }, videoTask.Token);
+                    }, token);
                 }
             });
         }
@@ -121,7 +122,7 @@ namespace NativeVideoProxy
             {
                 hndlr.Credentials = new NetworkCredential(_user, _pwd);
             }
-            HttpClient client = new HttpClient(hndlr);
+            using HttpClient client = new HttpClient(hndlr);
 
             try
             {
