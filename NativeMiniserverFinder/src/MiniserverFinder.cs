@@ -34,7 +34,7 @@ namespace NativeMiniserverFinder
         /// Created anew by each startFinder call; the search code reads it through this field when
         /// it checks or waits for cancellation.
         /// </summary>
-        private System.Threading.CancellationTokenSource searchTask;
+        private System.Threading.CancellationTokenSource searchCancellation;
 
         const int TIMEOUT_MILLISECONDS = 5000;
         const int MAX_BUFFER_SIZE = 2048;
@@ -64,7 +64,7 @@ namespace NativeMiniserverFinder
 
         public void startFinder(FoundMSCallback callback)
         {
-            searchTask = new System.Threading.CancellationTokenSource();
+            searchCancellation = new System.Threading.CancellationTokenSource();
 
             try
             {
@@ -88,7 +88,7 @@ namespace NativeMiniserverFinder
                     {
                         LogToJS("Error, couldn't find Miniservers! " + err.Message);
                     }
-                }, searchTask.Token);
+                }, searchCancellation.Token);
             }
             catch (Exception err)
             {
@@ -100,8 +100,8 @@ namespace NativeMiniserverFinder
 
         public void stopFinder(StopSearchCallback callback)
         {
-            if (searchTask != null)
-                searchTask.Cancel();
+            if (searchCancellation != null)
+                searchCancellation.Cancel();
             // Reports true whether or not a search was running.
             callback.Invoke(true);
         }
@@ -157,10 +157,10 @@ namespace NativeMiniserverFinder
 
                         // Cancellation is checked only after a reply arrives; otherwise the next
                         // receive is posted and the loop continues.
-                        if (searchTask.IsCancellationRequested)
+                        if (searchCancellation.IsCancellationRequested)
                         { 
                             rcvAsync.Completed -= Complete;
-                            searchTask.Token.ThrowIfCancellationRequested();
+                            searchCancellation.Token.ThrowIfCancellationRequested();
                         }
                         else if (!socket.ReceiveFromAsync(rcvAsync))
                             Complete(socket, rcvAsync);
@@ -169,7 +169,7 @@ namespace NativeMiniserverFinder
             
             rcvAsync.Completed += Complete;
             // Cancellation also closes the socket, so a receive still waiting for a reply ends.
-            searchTask.Token.Register(() => { rcvAsync.Completed -= Complete; socket.Close(); });
+            searchCancellation.Token.Register(() => { rcvAsync.Completed -= Complete; socket.Close(); });
 
             socketEventArgs.Completed += (rcvS, rcvE) =>
                 {
@@ -220,7 +220,7 @@ namespace NativeMiniserverFinder
                 Task.Run(() => {
                     // Blocks a pool thread until stopFinder cancels, then disposes both sockets,
                     // which stops further replies.
-                    searchTask.Token.WaitHandle.WaitOne();
+                    searchCancellation.Token.WaitHandle.WaitOne();
 
                     if (udpSendSocket != null && udpRcvSocket != null)
                     {

@@ -23,7 +23,7 @@ namespace NativeVideoProxy
     {
         private ImageCallback _imgCallback = null;
         private JSLogCallback _logToJSCallback = null;
-        CancellationTokenSource videoTask = null;
+        CancellationTokenSource videoCancellation = null;
         private string _url;
         private string _user;
         private string _pwd;
@@ -63,8 +63,8 @@ namespace NativeVideoProxy
 
             // A new source replaces the old one without cancelling it, so call stopStream before
             // starting again; the tasks below keep this start's token.
-            videoTask = new CancellationTokenSource();
-            var token = videoTask.Token;
+            videoCancellation = new CancellationTokenSource();
+            var token = videoCancellation.Token;
             Task.Run(() =>
             {
                 // Reading only the headers keeps an endless MJPEG body from blocking this probe,
@@ -151,11 +151,11 @@ namespace NativeVideoProxy
 
         public void stopStream()
         {
-            if (videoTask != null)
+            if (videoCancellation != null)
             {
                 // This only signals the token that the polling loop and MJPEGDecoder watch, and
                 // stopping happens when they next check it.
-                videoTask.Cancel();
+                videoCancellation.Cancel();
             }
         }
 
